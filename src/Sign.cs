@@ -232,8 +232,7 @@ namespace EcuswebAppSign
             }
         }
         /// <summary>
-        /// Enveloped signature with default RSA-SHA1 and SHA-1 digest over the element with the
-        /// given id.
+        /// Enveloped signature with RSA-SHA1 and a SHA-1 digest over the element with the given id.
         /// </summary>
         private static string SignXmlSha1(XmlDocument xmldoc, X509Certificate2 cert, string uri, string IdXmlSign)
         {
@@ -250,9 +249,11 @@ namespace EcuswebAppSign
 
             // Set the Signed Info Canonicalization Method in order to keep the whitespaces
             signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl;
+            signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
 
             // Create a reference to be signed
             Reference reference = new Reference(uri);
+            reference.DigestMethod = SignedXml.XmlDsigSHA1Url;
             // The enveloped transform removes the Signature itself from the digest; without it,
             // appending the signature would break the hash.
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
