@@ -13,7 +13,7 @@ namespace EcuswebAppSign.Tests
     /// <summary>
     /// Runs the built program under mono as the browser does: one framed message in, one framed reply out.
     /// </summary>
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
         private readonly string workDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
@@ -41,6 +41,11 @@ namespace EcuswebAppSign.Tests
                 Assert.Equal(bytes.Length - 4, BitConverter.ToInt32(bytes, 0));
                 return JObject.Parse(Encoding.UTF8.GetString(bytes, 4, bytes.Length - 4));
             }
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(workDir, true);
         }
 
         [Fact]

@@ -43,7 +43,15 @@ namespace EcuswebAppSign.Tests
                 Tool("openssl", $"pkcs12 -export -in {name}.pem -inkey {name}.key -out {name}.pfx -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
                 Tool("certmgr", $"-importKey -c -p \"\" My {name}.pfx");
             }
-            return new X509Certificate2(name + ".cer");
+            var cert = new X509Certificate2(name + ".cer");
+            // Mono's store loses the private key of a few imported certificates; such a one is made anew.
+            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            bool keyLost = withKey && !store.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false)[0].HasPrivateKey;
+            if (keyLost)
+                store.Remove(cert);
+            store.Close();
+            return keyLost ? Make(digest, withKey) : cert;
         }
 
         private static void Tool(string file, string arguments)
