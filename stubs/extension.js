@@ -17,7 +17,6 @@ function pack(json) {
 
 function unpack(packed) {
   const zipped = Buffer.from(packed, 'base64');
-  if (zipped.length < 4) throw new Error('not packed');
   const text = zlib.gunzipSync(zipped.subarray(4)).toString('utf8');
   return Buffer.from(text, 'base64').toString('utf8');
 }
