@@ -329,8 +329,8 @@ namespace EcuswebAppSign
             return xmldoc.OuterXml;
         }
         /// <summary>
-        /// Checks the first Signature element against the certificate embedded in it, which proves
-        /// integrity but not who signed.
+        /// Checks the first Signature element against the certificate embedded in it, and that this
+        /// certificate chains to a trusted root and may sign.
         /// </summary>
         public static bool VerifyXmlFile(XmlDocument xmlDoc)
         {
@@ -338,9 +338,10 @@ namespace EcuswebAppSign
             XmlNodeList nodeList = xmlDoc.GetElementsByTagName("Signature");
 
             XElement XSignature = XElement.Parse(xmlDoc.InnerXml);
-            // Only a direct child Signature of the root is found; a missing one gives null and a
-            // NullReferenceException below.
+            // Only a direct child Signature of the root is found; without one the document is not
+            // signed.
             XElement XElSignature = XSignature.Elements().Where<XElement>(x=> x.Name.LocalName.Equals("Signature")).SingleOrDefault();
+            if (XElSignature == null) return false;
 
             var x509El = XElSignature.Descendants().Where<XElement>(x => x.Name.LocalName.Equals("X509Certificate")).SingleOrDefault();
             var base64 = x509El.Value.Trim();
@@ -351,7 +352,9 @@ namespace EcuswebAppSign
             // several Signature nodes exist.
             signedXml.LoadXml((XmlElement)nodeList[0]);
 
-            return signedXml.CheckSignature(cert.PublicKey.Key);
+            // False also builds the certificate's chain (revocation included) and checks its key
+            // usage, so a certificate made by anyone does not pass.
+            return signedXml.CheckSignature(cert, false);
         }
     }
 }

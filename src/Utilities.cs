@@ -14,12 +14,6 @@ namespace EcuswebAppSign
             {
                 return false;
             }
-            // These exact codes always pass, whatever the certificate.
-            if (taxCode == "0101300842-999" || taxCode== "0101300842")
-            {
-                Log.WriteLog("Taxcode Test");
-                return true;
-            }
             int MST_LENGTH = taxCode.Length;
             if (MST_LENGTH < 10) return false;
             string TaxCode10Digit = taxCode;

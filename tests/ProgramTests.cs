@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -17,7 +18,7 @@ namespace EcuswebAppSign.Tests
     {
         private readonly string workDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
-        private JObject Run(string message, out int exitCode)
+        private JObject Run(string message, out int exitCode, int firstPart = 0)
         {
             var start = new ProcessStartInfo("mono", "\"" + new Uri(typeof(ProgramBus).Assembly.CodeBase).LocalPath + "\"")
             {
@@ -31,7 +32,11 @@ namespace EcuswebAppSign.Tests
                 byte[] body = Encoding.UTF8.GetBytes(message);
                 Stream stdin = process.StandardInput.BaseStream;
                 stdin.Write(BitConverter.GetBytes(body.Length), 0, 4);
-                stdin.Write(body, 0, body.Length);
+                // The first part of the body, if any, comes alone, as a pipe may hand a long request on.
+                stdin.Write(body, 0, firstPart);
+                stdin.Flush();
+                Thread.Sleep(firstPart > 0 ? 500 : 0);
+                stdin.Write(body, firstPart, body.Length - firstPart);
                 stdin.Close();
                 var reply = new MemoryStream();
                 process.StandardOutput.BaseStream.CopyTo(reply);
@@ -55,6 +60,14 @@ namespace EcuswebAppSign.Tests
 
             Assert.Equal("{\"data\":\"OK\"}", reply.ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void RequestInTwoPartsIsReadWhole()
+        {
+            JObject reply = Run("{\"data\":\"TEST\"}", out _, 8);
+
+            Assert.Equal("OK", (string)reply["data"]);
         }
 
         [Fact]

@@ -14,19 +14,33 @@ using Xunit;
 namespace EcuswebAppSign.Tests
 {
     /// <summary>
-    /// Self-signed certificates made with openssl and put with their keys into Mono's CurrentUser My
-    /// store for the tests of this class; removed with their keys afterwards.
+    /// Certificates made with openssl by a test CA, which goes with its CRL into Mono's CurrentUser
+    /// Trust store, and put with their keys into the My store for the tests of this class; a
+    /// self-signed one with its key stays out of the stores. All are removed with their keys afterwards.
     /// </summary>
     public class StoreCertificates : IDisposable
     {
-        public readonly X509Certificate2 Sha256, Sha1, NoKey;
+        public readonly X509Certificate2 Sha256, Sha1, NoKey, SelfMade;
         private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-        private readonly string keypairs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "keypairs");
-        private readonly string[] keysBefore;
+        private static readonly string mono = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono");
+        private readonly string[] storeDirs = { Path.Combine(mono, "keypairs"), Path.Combine(mono, "certs", "Trust") };
+        private readonly string[] filesBefore;
 
         public StoreCertificates()
         {
-            keysBefore = Directory.Exists(keypairs) ? Directory.GetFiles(keypairs) : new string[0];
+            filesBefore = storeDirs.Where(Directory.Exists).SelectMany(Directory.GetFiles).ToArray();
+            File.WriteAllText(Path.Combine(dir, "index.txt"), "");
+            File.WriteAllText(Path.Combine(dir, "ca.cnf"), $"[ca]\ndefault_ca = d\n[d]\ndatabase = {dir}/index.txt\ndefault_md = sha256\n"
+                + "default_crl_days = 30\ncrl_extensions = crl\n[crl]\nauthorityKeyIdentifier = keyid:always\n");
+            Tool("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {dir}/ca.key -out {dir}/ca.pem -days 30 -subj \"/CN=Test CA\"");
+            Tool("openssl", $"x509 -in {dir}/ca.pem -outform DER -out {dir}/ca.cer");
+            Tool("openssl", $"ca -config {dir}/ca.cnf -gencrl -keyfile {dir}/ca.key -cert {dir}/ca.pem -out {dir}/ca.crl.pem");
+            Tool("openssl", $"crl -in {dir}/ca.crl.pem -outform DER -out {dir}/ca.crl");
+            Tool("certmgr", $"-add -c Trust {dir}/ca.cer");
+            Tool("certmgr", $"-add -crl Trust {dir}/ca.crl");
+            Tool("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {dir}/self.key -out {dir}/self.pem -days 30 -subj \"/CN=Self/serialNumber=MST:0312345678\"");
+            Tool("openssl", $"pkcs12 -export -in {dir}/self.pem -inkey {dir}/self.key -out {dir}/self.pfx -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1");
+            SelfMade = new X509Certificate2(Path.Combine(dir, "self.pfx"), "");
             Sha256 = Make("sha256", true);
             Sha1 = Make("sha1", true);
             NoKey = Make("sha256", false);
@@ -35,7 +49,7 @@ namespace EcuswebAppSign.Tests
         private X509Certificate2 Make(string digest, bool withKey)
         {
             string name = Path.Combine(dir, digest + withKey);
-            Tool("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {name}.key -out {name}.pem -days 30 -{digest} -subj \"/CN=Cong ty {digest} {withKey}/serialNumber=MST:0312345678\"");
+            Tool("openssl", $"req -x509 -CA {dir}/ca.pem -CAkey {dir}/ca.key -newkey rsa:2048 -nodes -keyout {name}.key -out {name}.pem -days 30 -{digest} -subj \"/CN=Cong ty {digest} {withKey}/serialNumber=MST:0312345678\"");
             Tool("openssl", $"x509 -in {name}.pem -outform DER -out {name}.cer");
             Tool("certmgr", $"-add -c My {name}.cer");
             if (withKey)
@@ -72,8 +86,8 @@ namespace EcuswebAppSign.Tests
             store.Open(OpenFlags.ReadWrite);
             store.RemoveRange(new X509Certificate2Collection(new[] { Sha256, Sha1, NoKey }));
             store.Close();
-            foreach (string key in Directory.GetFiles(keypairs).Except(keysBefore))
-                File.Delete(key);
+            foreach (string file in storeDirs.Where(Directory.Exists).SelectMany(Directory.GetFiles).Except(filesBefore))
+                File.Delete(file);
             Directory.Delete(dir, true);
             Environment.SetEnvironmentVariable("CKS_THUMBPRINT", null);
         }
@@ -135,6 +149,8 @@ namespace EcuswebAppSign.Tests
                 Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = 1, TaxCode = "0312345678-001" }).SignResult);
             Assert.Equal(SignResult.OK,
                 Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = 0, TaxCode = "0399999999" }).SignResult);
+            Assert.Equal(SignException.CERT_NOTMATCH_TEXT,
+                Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = 1, TaxCode = "0101300842" }).SignResultMessage);
 
             JsonSign cancelled = Request(null, new { SignType = 1 });
             Assert.Equal(SignResult.ERROR, cancelled.SignResult);
@@ -158,6 +174,11 @@ namespace EcuswebAppSign.Tests
             Assert.True(Sign.VerifyXmlFile(signed));
 
             signed.GetElementsByTagName("MST")[0].InnerText = "0399999999";
+            Assert.False(Sign.VerifyXmlFile(signed));
+
+            // Signed anew by a certificate that no trusted CA issued.
+            signed.DocumentElement.RemoveChild(signature);
+            Sign.SignXml(signed, certs.SelfMade, "#Content", "sigId");
             Assert.False(Sign.VerifyXmlFile(signed));
         }
 

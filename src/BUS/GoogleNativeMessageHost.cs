@@ -17,28 +17,23 @@ namespace EcuswebAppSign.BUS
             {
                 Log.WriteLog("GoogleNativeMessageHost: Enter Read");
                 Stream stdin = Console.OpenStandardInput();
+                // ReadBytes goes on reading until it has the count or the input ends, and reads
+                // nothing past it, so stdin stays open for the next message.
+                var reader = new BinaryReader(stdin);
                 int length = 0;
                 byte[] bytes = new byte[4];
-                // One Read may return fewer than 4 bytes; at end of input the bytes stay zero and
-                // length becomes 0.
-                stdin.Read(bytes, 0, 4);
+                // At end of input the bytes stay zero and length becomes 0.
+                reader.ReadBytes(4).CopyTo(bytes, 0);
                 length = System.BitConverter.ToInt32(bytes, 0);
                 Log.WriteLog(string.Format("length:{0}", length));
 
 
-                // The prefix counts bytes but the buffer counts chars, so non-ASCII text leaves
-                // the buffer partly unfilled.
-                var buffer = new char[length];
-                // Disposing the reader also closes stdin, so a second message cannot be read in
-                // this process.
-                using (var reader = new StreamReader(stdin))
-                {
-                    reader.Read(buffer, 0, buffer.Length);
-                }
-                Log.WriteLog(string.Format("content:{0}", new string(buffer)));
+                // The prefix counts bytes, so the body is read as bytes and decoded as UTF-8.
+                var buffer = reader.ReadBytes(length);
+                Log.WriteLog(string.Format("content:{0}", Encoding.UTF8.GetString(buffer)));
                 Log.WriteLog(string.Format("\nParse\n"));
                 // Empty input deserializes to null, which ends the loop in Main.
-                return JsonConvert.DeserializeObject<JObject>(new string(buffer));
+                return JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(buffer));
             }
             catch (Exception ex)
             {
