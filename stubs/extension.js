@@ -50,6 +50,6 @@ host.on('close', (code) => {
   }
   console.log(shown);
 });
-// The program may answer and end before it has read a large request whole.
+// The program may end before it has read a request whole, as on a bad length prefix.
 host.stdin.on('error', () => {});
 host.stdin.end(Buffer.concat([frame, body]));
