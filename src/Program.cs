@@ -55,8 +55,7 @@ namespace EcuswebAppSign
         {
             string s = Newtonsoft.Json.JsonConvert.SerializeObject(Msg);
             Log.WriteLog(s);
-            var str = Base64Xcode.Encode(s);
-            return ZipData.CompressString(str);
+            return ZipData.CompressString(Base64Xcode.Encode(s));
         }
         /// <summary>
         /// An empty message falls back to the fixed text for the result code; an unknown code keeps
@@ -80,8 +79,7 @@ namespace EcuswebAppSign
             }
 
             string s = Newtonsoft.Json.JsonConvert.SerializeObject(jSon);
-            var str = Base64Xcode.Encode(s);
-            return ZipData.CompressString(str);
+            return ZipData.CompressString(Base64Xcode.Encode(s));
         }
     }
 }

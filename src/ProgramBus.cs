@@ -63,8 +63,7 @@ namespace EcuswebAppSign
                 string dataZip = jsonJObject["data"].ToString().Replace("\"", "");
                 string dataBase64 = ZipData.DecompressString(dataZip);
                 string data64Decode = Base64Xcode.Decode( dataBase64 );
-                JsonSign signcontent = JsonConvert.DeserializeObject<JsonSign>(data64Decode);
-                return signcontent;
+                return JsonConvert.DeserializeObject<JsonSign>(data64Decode);
             }
             catch
             {

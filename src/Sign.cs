@@ -49,8 +49,7 @@ namespace EcuswebAppSign
 
             // The expiry string is local-time text, parsed back with the current culture.
             DateTime dateExp = Convert.ToDateTime(cert.GetExpirationDateString());
-            DateTime dateNow = System.DateTime.Now;
-            if (dateExp < dateNow)
+            if (dateExp < DateTime.Now)
                 throw new Exception(SignException.CERT_EXPIRED_TEXT);
             ////Done
             json.GetCksInfo = new CksInfo()
@@ -257,16 +256,7 @@ namespace EcuswebAppSign
             // The enveloped transform removes the Signature itself from the digest; without it,
             // appending the signature would break the hash.
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
-            XmlDsigC14NTransform t1 = new XmlDsigC14NTransform();
-            reference.AddTransform(t1);
-
-
-
-            // This reference is never added to the SignedXml, so it has no effect on the output.
-            Reference reference2 = new Reference("#AMadeUpTimeStamp");
-            reference2.AddTransform(new XmlDsigEnvelopedSignatureTransform());
-            XmlDsigC14NTransform t2 = new XmlDsigC14NTransform();
-            reference2.AddTransform(t2);
+            reference.AddTransform(new XmlDsigC14NTransform());
 
             // Add it to the SignedXml object 
             signedXml.AddReference(reference);
@@ -309,8 +299,7 @@ namespace EcuswebAppSign
             reference.DigestMethod = "http://www.w3.org/2001/04/xmlenc#sha256";
             reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
 
-            XmlDsigC14NTransform t1 = new XmlDsigC14NTransform();
-            reference.AddTransform(t1);
+            reference.AddTransform(new XmlDsigC14NTransform());
 
             // Add it to the SignedXml object 
             signedXml.AddReference(reference);
@@ -340,10 +329,10 @@ namespace EcuswebAppSign
             XElement XSignature = XElement.Parse(xmlDoc.InnerXml);
             // Only a direct child Signature of the root is found; without one the document is not
             // signed.
-            XElement XElSignature = XSignature.Elements().Where<XElement>(x=> x.Name.LocalName.Equals("Signature")).SingleOrDefault();
+            XElement XElSignature = XSignature.Elements().Where(x=> x.Name.LocalName.Equals("Signature")).SingleOrDefault();
             if (XElSignature == null) return false;
 
-            var x509El = XElSignature.Descendants().Where<XElement>(x => x.Name.LocalName.Equals("X509Certificate")).SingleOrDefault();
+            var x509El = XElSignature.Descendants().Where(x => x.Name.LocalName.Equals("X509Certificate")).SingleOrDefault();
             var base64 = x509El.Value.Trim();
             byte[] RawData = Convert.FromBase64String(base64);
             var cert = new X509Certificate2( RawData );

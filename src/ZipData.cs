@@ -32,8 +32,7 @@ namespace EcuswebAppSign
             byte[] gzBuffer = new byte[compressed.Length + 4];
             System.Buffer.BlockCopy(compressed, 0, gzBuffer, 4, compressed.Length);
             System.Buffer.BlockCopy(BitConverter.GetBytes(buffer.Length), 0, gzBuffer, 0, 4);
-            var str = Convert.ToBase64String(gzBuffer);
-            return str;
+            return Convert.ToBase64String(gzBuffer);
         }
 
         public static string DecompressString(string compressedText)
