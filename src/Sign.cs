@@ -326,10 +326,10 @@ namespace EcuswebAppSign
             SignedXml signedXml = new SignedXml(xmlDoc);
             XmlNodeList nodeList = xmlDoc.GetElementsByTagName("Signature");
 
-            XElement XSignature = XElement.Parse(xmlDoc.InnerXml);
+            XElement XRoot = XElement.Parse(xmlDoc.InnerXml);
             // Only a direct child Signature of the root is found; without one the document is not
             // signed.
-            XElement XElSignature = XSignature.Elements().Where(x=> x.Name.LocalName.Equals("Signature")).SingleOrDefault();
+            XElement XElSignature = XRoot.Elements().Where(x=> x.Name.LocalName.Equals("Signature")).SingleOrDefault();
             if (XElSignature == null) return false;
 
             var x509El = XElSignature.Descendants().Where(x => x.Name.LocalName.Equals("X509Certificate")).SingleOrDefault();
