@@ -129,7 +129,7 @@ namespace EcuswebAppSign.Tests
         [Fact]
         public void CertificateInfoCarriesChosenCertificate()
         {
-            JsonSign reply = Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = 1, TaxCode = "0312345678" });
+            JsonSign reply = Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = Common.Yes, TaxCode = "0312345678" });
 
             Assert.Equal(SignResult.OK, reply.SignResult);
             Assert.Equal(certs.Sha256.SerialNumber, reply.GetCksInfo.CKS_SERIAL);
@@ -144,13 +144,13 @@ namespace EcuswebAppSign.Tests
         public void CertificateInfoChecksTaxCodeAndChoice()
         {
             Assert.Equal(SignException.CERT_NOTMATCH_TEXT,
-                Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = 1, TaxCode = "0399999999" }).SignResultMessage);
+                Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = Common.Yes, TaxCode = "0399999999" }).SignResultMessage);
             Assert.Equal(SignResult.OK,
-                Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = 1, TaxCode = "0312345678-001" }).SignResult);
+                Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = Common.Yes, TaxCode = "0312345678-001" }).SignResult);
             Assert.Equal(SignResult.OK,
-                Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = 0, TaxCode = "0399999999" }).SignResult);
+                Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = Common.No, TaxCode = "0399999999" }).SignResult);
             Assert.Equal(SignException.CERT_NOTMATCH_TEXT,
-                Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = 1, TaxCode = "0101300842" }).SignResultMessage);
+                Request(certs.Sha256, new { SignType = 1, HasMatchTaxcodeCks = Common.Yes, TaxCode = "0101300842" }).SignResultMessage);
 
             JsonSign cancelled = Request(null, new { SignType = 1 });
             Assert.Equal(SignResult.ERROR, cancelled.SignResult);
@@ -201,7 +201,7 @@ namespace EcuswebAppSign.Tests
             Assert.Equal(SignResult.ERROR, unregistered.SignResult);
             Assert.Equal(SignException.CERT_REGISTED_NOT_MATCH_TEXT, unregistered.SignResultMessage);
 
-            JsonSign otherTaxCode = Request(certs.Sha256, new { HasMatchTaxcodeCks = 1, TaxCode = "0399999999", LstContentSign = new[] { new { XmlContent = Good } } });
+            JsonSign otherTaxCode = Request(certs.Sha256, new { HasMatchTaxcodeCks = Common.Yes, TaxCode = "0399999999", LstContentSign = new[] { new { XmlContent = Good } } });
             Assert.Equal(SignException.CERT_NOTMATCH_TEXT, otherTaxCode.SignResultMessage);
 
             JsonSign noKey = Signing(certs.NoKey, null, Good);
